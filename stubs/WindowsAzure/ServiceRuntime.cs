@@ -1,0 +1,160 @@
+// Stands in for the Azure SDK 1.x namespace Microsoft.WindowsAzure.ServiceRuntime, which no
+// registry serves: the members the roles call, plus Initialize, ApplyConfiguration and Stop, by
+// which the role host and the tests hand in a deployed instance, change its settings and stop it.
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Linq;
+using System.Net;
+using System.Threading;
+
+namespace Microsoft.WindowsAzure.ServiceRuntime
+{
+    /// <summary>
+    /// A role's entry point: the fabric calls OnStart, then Run, and OnStop at the end.
+    /// </summary>
+    public abstract class RoleEntryPoint
+    {
+        public virtual bool OnStart() => true;
+
+        /// <summary>
+        /// Blocks for ever, since the fabric recycles a role whose Run returns.
+        /// </summary>
+        public virtual void Run()
+        {
+            Thread.Sleep(Timeout.Infinite);
+        }
+
+        public virtual void OnStop() { }
+    }
+
+    /// <summary>
+    /// The running instance's settings, local storage, endpoints and lifecycle events.
+    /// </summary>
+    public static class RoleEnvironment
+    {
+        private static IDictionary<string, string> settings = new Dictionary<string, string>();
+        private static IDictionary<string, string> localResources = new Dictionary<string, string>();
+        private static bool recycleRequested;
+
+        public static event EventHandler<RoleEnvironmentChangingEventArgs> Changing;
+        public static event EventHandler<RoleEnvironmentChangedEventArgs> Changed;
+        public static event EventHandler<RoleEnvironmentStoppingEventArgs> Stopping;
+
+        public static RoleInstance CurrentRoleInstance { get; private set; }
+
+        /// <summary>
+        /// A setting that the role does not declare throws, as in Azure.
+        /// </summary>
+        public static string GetConfigurationSettingValue(string configurationSettingName)
+        {
+            return Lookup(settings, configurationSettingName, "configuration setting");
+        }
+
+        public static LocalResource GetLocalResource(string localResourceName)
+        {
+            return new LocalResource(Lookup(localResources, localResourceName, "local resource"));
+        }
+
+        public static void RequestRecycle() => recycleRequested = true;
+
+        /// <summary>
+        /// Host side: hands in a freshly deployed instance and forgets the handlers and the
+        /// recycle request of any instance before it.
+        /// </summary>
+        public static void Initialize(IDictionary<string, string> settings, IDictionary<string, string> localResources, IDictionary<string, IPEndPoint> endpoints)
+        {
+            RoleEnvironment.settings = new Dictionary<string, string>(settings);
+            RoleEnvironment.localResources = new Dictionary<string, string>(localResources);
+            CurrentRoleInstance = new RoleInstance(endpoints.ToDictionary(e => e.Key, e => new RoleInstanceEndpoint(e.Value)));
+            Changing = null;
+            Changed = null;
+            Stopping = null;
+            recycleRequested = false;
+        }
+
+        /// <summary>
+        /// Host side: raises Changing with one change per changed setting. Returns true when the
+        /// instance must be recycled: a Changing handler cancelled, or RequestRecycle was called.
+        /// Otherwise the new values are kept and Changed is raised.
+        /// </summary>
+        public static bool ApplyConfiguration(IDictionary<string, string> newSettings)
+        {
+            var changes = settings.Keys.Union(newSettings.Keys)
+                .Where(name => !settings.ContainsKey(name) || !newSettings.ContainsKey(name) || settings[name] != newSettings[name])
+                .Select(name => (RoleEnvironmentChange)new RoleEnvironmentConfigurationSettingChange(name))
+                .ToList().AsReadOnly();
+            var changing = new RoleEnvironmentChangingEventArgs(changes);
+            Changing?.Invoke(null, changing);
+            if (changing.Cancel)
+            {
+                return true;
+            }
+            settings = new Dictionary<string, string>(newSettings);
+            Changed?.Invoke(null, new RoleEnvironmentChangedEventArgs(changes));
+            return recycleRequested;
+        }
+
+        /// <summary>
+        /// Host side: raises Stopping before the host calls OnStop.
+        /// </summary>
+        public static void Stop()
+        {
+            Stopping?.Invoke(null, new RoleEnvironmentStoppingEventArgs());
+        }
+
+        private static string Lookup(IDictionary<string, string> values, string name, string kind)
+        {
+            string value;
+            if (!values.TryGetValue(name, out value))
+            {
+                throw new KeyNotFoundException("The role declares no " + kind + " named " + name);
+            }
+            return value;
+        }
+    }
+
+    public abstract class RoleEnvironmentChange { }
+
+    public class RoleEnvironmentConfigurationSettingChange : RoleEnvironmentChange
+    {
+        internal RoleEnvironmentConfigurationSettingChange(string configurationSettingName) => ConfigurationSettingName = configurationSettingName;
+        public string ConfigurationSettingName { get; }
+    }
+
+    /// <summary>
+    /// Setting Cancel makes the fabric recycle the instance instead of applying the change.
+    /// </summary>
+    public class RoleEnvironmentChangingEventArgs : CancelEventArgs
+    {
+        internal RoleEnvironmentChangingEventArgs(ReadOnlyCollection<RoleEnvironmentChange> changes) => Changes = changes;
+        public ReadOnlyCollection<RoleEnvironmentChange> Changes { get; }
+    }
+
+    public class RoleEnvironmentChangedEventArgs : EventArgs
+    {
+        internal RoleEnvironmentChangedEventArgs(ReadOnlyCollection<RoleEnvironmentChange> changes) => Changes = changes;
+        public ReadOnlyCollection<RoleEnvironmentChange> Changes { get; }
+    }
+
+    public class RoleEnvironmentStoppingEventArgs : EventArgs { }
+
+    public class RoleInstance
+    {
+        internal RoleInstance(IDictionary<string, RoleInstanceEndpoint> instanceEndpoints) => InstanceEndpoints = instanceEndpoints;
+        public IDictionary<string, RoleInstanceEndpoint> InstanceEndpoints { get; }
+    }
+
+    public class RoleInstanceEndpoint
+    {
+        internal RoleInstanceEndpoint(IPEndPoint ipEndpoint) => IPEndpoint = ipEndpoint;
+        public IPEndPoint IPEndpoint { get; }
+    }
+
+    public class LocalResource
+    {
+        internal LocalResource(string rootPath) => RootPath = rootPath;
+        public string RootPath { get; }
+    }
+}
