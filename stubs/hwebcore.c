@@ -11,7 +11,7 @@
 
 static int active;
 
-/* The strings come as UTF-16, as for CharSet.Unicode; paths here are ASCII. */
+/* CharSet.Unicode strings are UTF-16; the paths here are ASCII. */
 static void narrow(const uint16_t *wide, char *out, size_t size)
 {
     size_t i;
@@ -41,7 +41,7 @@ int WebCoreShutdown(int immediate)
     if (!active)
         return HRESULT_NOT_ACTIVE;
     active = 0;
-    printf("Hostable Web Core stand-in: shut down%s\n", immediate ? " immediately" : "");
+    printf("Hostable Web Core stand-in: shut down\n");
     fflush(stdout);
     return 0;
 }

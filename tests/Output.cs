@@ -27,9 +27,7 @@ namespace Tests
             Trace.Listeners.Add(listener);
         }
 
-        /// <summary>
-        /// Waits up to 20 seconds for the output to hold the given text.
-        /// </summary>
+        // Waits up to 20 seconds for the expected text.
         public bool WaitFor(string expected)
         {
             for (int i = 0; i < 200 && !ToString().Contains(expected); i++)

@@ -7,15 +7,16 @@ namespace Tests
 {
     public class WebRoleTests
     {
+        private static Dictionary<string, string> Settings(string period, string logLevel) => new Dictionary<string, string>
+        {
+            { "DiagnosticsConnectionString", "UseDevelopmentStorage=true" },
+            { "ScheduledTransferPeriodInSeconds", period },
+            { "LogLevel", logLevel },
+        };
+
         private static WebRole.WebRole Deploy(string period, string logLevel)
         {
-            var settings = new Dictionary<string, string>
-            {
-                { "DiagnosticsConnectionString", "UseDevelopmentStorage=true" },
-                { "ScheduledTransferPeriodInSeconds", period },
-                { "LogLevel", logLevel },
-            };
-            RoleEnvironment.Initialize(settings, new Dictionary<string, string>(), new Dictionary<string, IPEndPoint>());
+            RoleEnvironment.Initialize(Settings(period, logLevel), new Dictionary<string, string>(), new Dictionary<string, IPEndPoint>());
             return new WebRole.WebRole();
         }
 
@@ -49,13 +50,7 @@ namespace Tests
         public void AChangedSettingRecyclesTheInstance()
         {
             Deploy("90", "Warning").OnStart();
-            var changed = new Dictionary<string, string>
-            {
-                { "DiagnosticsConnectionString", "UseDevelopmentStorage=true" },
-                { "ScheduledTransferPeriodInSeconds", "90" },
-                { "LogLevel", "Error" },
-            };
-            Assert.True(RoleEnvironment.ApplyConfiguration(changed));
+            Assert.True(RoleEnvironment.ApplyConfiguration(Settings("90", "Error")));
         }
     }
 }

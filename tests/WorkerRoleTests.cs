@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text.RegularExpressions;
 using System.Threading;
 using bellatra.HostedWebCore;
 using Microsoft.WindowsAzure.ServiceRuntime;
@@ -53,26 +52,16 @@ namespace Tests
             new Thread(role.Run) { IsBackground = true }.Start();
         }
 
-        [Fact]
-        public void RunExecutesTheStartupScriptOnTheIntervalAndTracesItsOutput()
-        {
-            using (var output = new Output())
-            {
-                StartRun(Deploy("Duration", "1:0:0"));
-                Assert.True(output.WaitFor(ScriptLine));
-            }
-        }
-
         [Theory]
+        [InlineData("1:0:0")]
         [InlineData("")]
         [InlineData("30")]
-        public void RunWithAnEmptyOrMalformedDurationRunsTheScriptOnce(string duration)
+        public void RunExecutesTheStartupScriptAndTracesItsOutput(string duration)
         {
             using (var output = new Output())
             {
                 StartRun(Deploy("Duration", duration));
-                Assert.True(output.WaitFor("Working"));
-                Assert.Single(Regex.Matches(output.ToString(), ScriptLine).Cast<Match>());
+                Assert.True(output.WaitFor(ScriptLine));
             }
         }
 

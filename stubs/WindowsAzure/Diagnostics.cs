@@ -8,32 +8,17 @@ using Microsoft.WindowsAzure.ServiceRuntime;
 
 namespace Microsoft.WindowsAzure.Diagnostics
 {
-    public enum LogLevel
-    {
-        Undefined,
-        Critical,
-        Error,
-        Warning,
-        Information,
-        Verbose
-    }
+    public enum LogLevel { Undefined, Critical, Error, Warning, Information, Verbose }
 
     public class DiagnosticMonitor
     {
         public static bool AllowInsecureRemoteConnections { get; set; }
 
-        /// <summary>
-        /// Zero transfer periods, filter Undefined and no sources.
-        /// </summary>
-        public static DiagnosticMonitorConfiguration GetDefaultInitialConfiguration()
-        {
-            return new DiagnosticMonitorConfiguration();
-        }
+        /// <summary>Zero transfer periods, filter Undefined and no sources.</summary>
+        public static DiagnosticMonitorConfiguration GetDefaultInitialConfiguration() => new DiagnosticMonitorConfiguration();
 
-        public static DiagnosticMonitor Start(string diagnosticsStorageAccountConfigurationSettingName)
-        {
-            return Start(diagnosticsStorageAccountConfigurationSettingName, GetDefaultInitialConfiguration());
-        }
+        public static DiagnosticMonitor Start(string diagnosticsStorageAccountConfigurationSettingName) =>
+            Start(diagnosticsStorageAccountConfigurationSettingName, GetDefaultInitialConfiguration());
 
         /// <summary>
         /// Reads the named connection-string setting (a missing one throws) and prints one line
@@ -52,10 +37,7 @@ namespace Microsoft.WindowsAzure.Diagnostics
             return new DiagnosticMonitor();
         }
 
-        public void Shutdown()
-        {
-            Console.WriteLine("Diagnostics monitor shut down");
-        }
+        public void Shutdown() => Console.WriteLine("Diagnostics monitor shut down");
     }
 
     public class DiagnosticMonitorConfiguration

@@ -21,10 +21,7 @@ namespace Microsoft.WindowsAzure.ServiceRuntime
         /// <summary>
         /// Blocks for ever, since the fabric recycles a role whose Run returns.
         /// </summary>
-        public virtual void Run()
-        {
-            Thread.Sleep(Timeout.Infinite);
-        }
+        public virtual void Run() => Thread.Sleep(Timeout.Infinite);
 
         public virtual void OnStop() { }
     }
@@ -44,18 +41,9 @@ namespace Microsoft.WindowsAzure.ServiceRuntime
 
         public static RoleInstance CurrentRoleInstance { get; private set; }
 
-        /// <summary>
-        /// A setting that the role does not declare throws, as in Azure.
-        /// </summary>
-        public static string GetConfigurationSettingValue(string configurationSettingName)
-        {
-            return Lookup(settings, configurationSettingName, "configuration setting");
-        }
+        public static string GetConfigurationSettingValue(string configurationSettingName) => Lookup(settings, configurationSettingName);
 
-        public static LocalResource GetLocalResource(string localResourceName)
-        {
-            return new LocalResource(Lookup(localResources, localResourceName, "local resource"));
-        }
+        public static LocalResource GetLocalResource(string localResourceName) => new LocalResource(Lookup(localResources, localResourceName));
 
         public static void RequestRecycle() => recycleRequested = true;
 
@@ -68,9 +56,7 @@ namespace Microsoft.WindowsAzure.ServiceRuntime
             RoleEnvironment.settings = new Dictionary<string, string>(settings);
             RoleEnvironment.localResources = new Dictionary<string, string>(localResources);
             CurrentRoleInstance = new RoleInstance(endpoints.ToDictionary(e => e.Key, e => new RoleInstanceEndpoint(e.Value)));
-            Changing = null;
-            Changed = null;
-            Stopping = null;
+            Changing = null; Changed = null; Stopping = null;
             recycleRequested = false;
         }
 
@@ -99,20 +85,11 @@ namespace Microsoft.WindowsAzure.ServiceRuntime
         /// <summary>
         /// Host side: raises Stopping before the host calls OnStop.
         /// </summary>
-        public static void Stop()
-        {
-            Stopping?.Invoke(null, new RoleEnvironmentStoppingEventArgs());
-        }
+        public static void Stop() => Stopping?.Invoke(null, new RoleEnvironmentStoppingEventArgs());
 
-        private static string Lookup(IDictionary<string, string> values, string name, string kind)
-        {
-            string value;
-            if (!values.TryGetValue(name, out value))
-            {
-                throw new KeyNotFoundException("The role declares no " + kind + " named " + name);
-            }
-            return value;
-        }
+        // A setting or local resource that the role does not declare throws, as in Azure.
+        private static string Lookup(IDictionary<string, string> values, string name) =>
+            values.TryGetValue(name, out string value) ? value : throw new KeyNotFoundException("The role declares no " + name);
     }
 
     public abstract class RoleEnvironmentChange { }
@@ -123,9 +100,7 @@ namespace Microsoft.WindowsAzure.ServiceRuntime
         public string ConfigurationSettingName { get; }
     }
 
-    /// <summary>
-    /// Setting Cancel makes the fabric recycle the instance instead of applying the change.
-    /// </summary>
+    /// <summary>Setting Cancel makes the fabric recycle the instance.</summary>
     public class RoleEnvironmentChangingEventArgs : CancelEventArgs
     {
         internal RoleEnvironmentChangingEventArgs(ReadOnlyCollection<RoleEnvironmentChange> changes) => Changes = changes;

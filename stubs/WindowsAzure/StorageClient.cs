@@ -6,14 +6,8 @@ namespace Microsoft.WindowsAzure.StorageClient
 {
     public class CloudStorageAccount
     {
-        /// <summary>
-        /// The publisher that reads a named setting for the storage client.
-        /// </summary>
-        public static Action<string, Func<string, bool>> ConfigurationSettingPublisher { get; private set; }
+        private static Action<string, Func<string, bool>> configurationSettingPublisher;
 
-        public static void SetConfigurationSettingPublisher(Action<string, Func<string, bool>> configurationSettingPublisher)
-        {
-            ConfigurationSettingPublisher = configurationSettingPublisher;
-        }
+        public static void SetConfigurationSettingPublisher(Action<string, Func<string, bool>> publisher) => configurationSettingPublisher = publisher;
     }
 }

@@ -14,8 +14,6 @@ namespace bellatra.HostedWebCore
         private readonly string appHostConfigPath;
         private readonly string rootWebConfigPath;
 
-        /// <param name="appHostConfigPath">Full path of the applicationHost.config to activate with.</param>
-        /// <param name="rootWebConfigPath">Full path of the root web.config to activate with.</param>
         public HWCServer(string appHostConfigPath, string rootWebConfigPath)
         {
             this.appHostConfigPath = appHostConfigPath;
