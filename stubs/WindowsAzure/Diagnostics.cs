@@ -14,16 +14,11 @@ namespace Microsoft.WindowsAzure.Diagnostics
     {
         public static bool AllowInsecureRemoteConnections { get; set; }
 
-        /// <summary>Zero transfer periods, filter Undefined and no sources.</summary>
         public static DiagnosticMonitorConfiguration GetDefaultInitialConfiguration() => new DiagnosticMonitorConfiguration();
 
         public static DiagnosticMonitor Start(string diagnosticsStorageAccountConfigurationSettingName) =>
             Start(diagnosticsStorageAccountConfigurationSettingName, GetDefaultInitialConfiguration());
 
-        /// <summary>
-        /// Reads the named connection-string setting (a missing one throws) and prints one line
-        /// of what the agent collects.
-        /// </summary>
         public static DiagnosticMonitor Start(string diagnosticsStorageAccountConfigurationSettingName, DiagnosticMonitorConfiguration initialConfiguration)
         {
             var config = initialConfiguration;

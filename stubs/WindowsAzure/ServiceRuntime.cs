@@ -11,24 +11,15 @@ using System.Threading;
 
 namespace Microsoft.WindowsAzure.ServiceRuntime
 {
-    /// <summary>
-    /// A role's entry point: the fabric calls OnStart, then Run, and OnStop at the end.
-    /// </summary>
     public abstract class RoleEntryPoint
     {
         public virtual bool OnStart() => true;
 
-        /// <summary>
-        /// Blocks for ever, since the fabric recycles a role whose Run returns.
-        /// </summary>
         public virtual void Run() => Thread.Sleep(Timeout.Infinite);
 
         public virtual void OnStop() { }
     }
 
-    /// <summary>
-    /// The running instance's settings, local storage, endpoints and lifecycle events.
-    /// </summary>
     public static class RoleEnvironment
     {
         private static IDictionary<string, string> settings = new Dictionary<string, string>();
