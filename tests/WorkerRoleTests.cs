@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading;
 using bellatra.HostedWebCore;
 using Microsoft.WindowsAzure.ServiceRuntime;
@@ -69,12 +70,27 @@ namespace Tests
         public void AScriptThatExitsNonZeroTracesThatPHPHasFailed()
         {
             var role = Deploy("Duration", "", "StartupScript", "fail.php");
-            File.WriteAllText(Path.Combine(roleRoot, "approot", "fail.php"), "<?php exit(3);");
+            File.WriteAllText(Path.Combine(roleRoot, "approot", "fail.php"), "<?php fwrite(STDERR, 'oops'); exit(3);");
             using (var output = new Output())
             {
                 StartRun(role);
                 Assert.True(output.WaitFor("PHP has failed"));
+                Assert.Contains("Error: oops", output.ToString());
             }
+        }
+
+        [Fact]
+        public void ARunThatOutlastsTheIntervalIsTracedWhole()
+        {
+            var role = Deploy("Duration", "0:0:1", "StartupScript", "slow.php");
+            File.WriteAllText(Path.Combine(roleRoot, "approot", "slow.php"), @"<?php echo ""start\n""; sleep(2); echo ""end\n"";");
+            using (var output = new Output())
+            {
+                StartRun(role);
+                Assert.True(output.WaitFor("end"));
+                Assert.DoesNotMatch(@"start\s+start", output.ToString());
+            }
+            ((IDisposable)typeof(WorkerRole.WorkerRole).GetField("timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(role)).Dispose();
         }
 
         [Fact]
@@ -101,7 +117,8 @@ namespace Tests
         [Theory]
         [InlineData(null)]
         [InlineData("false")]
-        public void OnStartWithoutHostedCoreStartsWithoutHostingAndRecyclesOnAChangedSetting(string useHostedCore)
+        [InlineData("true")]
+        public void OnStartWithoutHostedCoreOrItsSettingsStartsWithoutHostingAndRecyclesOnAChangedSetting(string useHostedCore)
         {
             var role = useHostedCore == null ? Deploy() : Deploy("UseHostedCore", useHostedCore);
             Assert.True(role.OnStart());

@@ -114,8 +114,8 @@ namespace WorkerRole
 
             try
             {
-                // A missing or non-boolean setting throws, and the empty catch leaves hosting off,
-                // so the role still runs the script.
+                // A missing or non-boolean setting, or a failing PHP setup, throws, and the catch
+                // turns hosting off, so the role still runs the script.
                 useHostedCore = Convert.ToBoolean(RoleEnvironment.GetConfigurationSettingValue("UseHostedCore"));
                 if (useHostedCore)
                 {
@@ -138,7 +138,7 @@ namespace WorkerRole
                     config.Logs.ScheduledTransferLogLevelFilter = LogLevel.Verbose;
                 }
             }
-            catch { }
+            catch { useHostedCore = false; }
 
             if (!useHostedCore)
             {
@@ -242,16 +242,26 @@ namespace WorkerRole
 
         void Execute(object obj)
         {
-            // ExecutePHP returns null when the run fails.
-            string retStr = ExecutePHP();
-            Trace.WriteLine(retStr);
+            // Runs share the output buffers, so a timer run that comes during another is skipped.
+            if (!Monitor.TryEnter(output))
+                return;
+            try
+            {
+                // ExecutePHP returns null when the run fails.
+                string retStr = ExecutePHP();
+                Trace.WriteLine(retStr);
+            }
+            finally
+            {
+                Monitor.Exit(output);
+            }
         }
 
         string ExecutePHP()
         {
             try
             {
-                Process p = new Process();
+                using Process p = new Process();
                 string roleRoot = Environment.GetEnvironmentVariable("RoleRoot");
                 ProcessStartInfo pStartInfo = new ProcessStartInfo(roleRoot + @"\approot\php\php.exe", roleRoot + @"\approot\" + RoleEnvironment.GetConfigurationSettingValue("StartupScript"));
                 pStartInfo.RedirectStandardOutput = true;
@@ -272,6 +282,10 @@ namespace WorkerRole
 
                 //Wait for completion
                 p.WaitForExit();
+
+                // Trace and clear what the script wrote to its error stream.
+                Trace.Write(error.ToString());
+                error.GetStringBuilder().Clear();
 
                 // The exception is caught below and null is returned. The buffer is not cleared in
                 // that case, so this output is returned together with the next successful run's
