@@ -53,7 +53,6 @@ namespace WorkerRole
         {
             Trace.WriteLine("WorkerRole entry point called", "Information");
 
-            string strDuration=String.Empty;
             Trace.WriteLine("WorkerRole entry point called", "Information");
 
             string strTimeDuration = string.Empty;
@@ -68,10 +67,9 @@ namespace WorkerRole
                 {
                     string[] strTimeDurations = strTimeDuration.Split(new char[] { ':' });
                     TimeSpan timeSpan = new TimeSpan(Convert.ToInt32(strTimeDurations[0]), Convert.ToInt32(strTimeDurations[1]), Convert.ToInt32(strTimeDurations[2]));
-                    TimerCallback TimeCB = new TimerCallback(Execute);
                     // Due time zero runs the script at once, then every interval. The field keeps
                     // the timer reachable so it is not collected and stopped.
-                    timer = new System.Threading.Timer(TimeCB, null, TimeSpan.Zero, timeSpan);
+                    timer = new System.Threading.Timer(Execute, null, TimeSpan.Zero, timeSpan);
                 }
                 else
                 {
@@ -271,7 +269,7 @@ namespace WorkerRole
                 p.StartInfo = pStartInfo;
                 p.OutputDataReceived += new DataReceivedEventHandler(p_OutputDataReceived);
                 p.ErrorDataReceived += new DataReceivedEventHandler(p_ErrorDataReceived);
-                bool started = p.Start();
+                p.Start();
 
 
                 // Start async capturing
