@@ -13,8 +13,8 @@ namespace bellatra.HostedWebCore
     public static class WorkerConfig
     {
         /// <summary>
-        /// Given a set of input parameters and  string containing
-        /// characters to be subsituted (in formae {param} ), run
+        /// Given a set of input parameters and a string containing
+        /// characters to be substituted (in the form {param}), run
         /// a find/replace and replace the templated variables
         /// with their actual values
         /// </summary>
